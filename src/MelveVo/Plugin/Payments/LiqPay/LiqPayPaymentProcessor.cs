@@ -1,4 +1,3 @@
-using MelveVo.Plugin.Payments.LiqPay.Areas.Admin.Models;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Infrastructure;

@@ -68,7 +68,7 @@ namespace MelveVo.Plugin.Payments.LiqPay.Controllers
 
         private string GetViewPathFor(string viewname)
         {
-            return "~/Plugins/MelveVo.LiqPayPayment/Views/" + viewname + ".cshtml";
+            return "~/Plugins/MelveVo.Payments.LiqPay/Views/" + viewname + ".cshtml";
         }
 
         #region Configuration
@@ -121,8 +121,8 @@ namespace MelveVo.Plugin.Payments.LiqPay.Controllers
                 isTestMode = liqPayPaymentSettings.isTestMode,
                 SkipPaymentInfo = liqPayPaymentSettings.SkipPaymentInfo,
                 SerialNumber = liqPayPaymentSettings.SerialNumber,
-                IPNHandler = $"{baseUrl}/MelveVo.LiqPay/HandlerIPN".ToLower(),
-                ReturnUrl = $"{baseUrl}/MelveVo.LiqPay/HandlerReturn".ToLower(),
+                IPNHandler = $"{baseUrl}MelveVo.LiqPay/HandlerIPN".ToLower(),
+                ReturnUrl = $"{baseUrl}MelveVo.LiqPay/HandlerReturn".ToLower(),
             };
 
             //locales
@@ -185,8 +185,8 @@ namespace MelveVo.Plugin.Payments.LiqPay.Controllers
             liqPayPaymentSettings.isTestMode = model.isTestMode;
             liqPayPaymentSettings.SkipPaymentInfo = model.SkipPaymentInfo;
             liqPayPaymentSettings.Locale = model.Locale;
-            liqPayPaymentSettings.IPNHandler = $"{baseUrl}/MelveVo.LiqPay/HandlerIPN".ToLower();
-            liqPayPaymentSettings.ReturnUrl = $"{baseUrl}/MelveVo.LiqPay/HandlerReturn".ToLower();
+            liqPayPaymentSettings.IPNHandler = $"{baseUrl}MelveVo.LiqPay/HandlerIPN".ToLower();
+            liqPayPaymentSettings.ReturnUrl = $"{baseUrl}MelveVo.LiqPay/HandlerReturn".ToLower();
             liqPayPaymentSettings.showDebugInfo = model.showDebugInfo;
             liqPayPaymentSettings.SerialNumber = string.IsNullOrEmpty(model.SerialNumber) ? "" : model.SerialNumber.Trim();
             await _settingService.SaveSettingAsync(liqPayPaymentSettings, x => x.showDebugInfo, 0, false);

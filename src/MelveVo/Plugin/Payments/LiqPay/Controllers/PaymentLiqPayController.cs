@@ -263,7 +263,7 @@ namespace MelveVo.Plugin.Payments.LiqPay.Controllers
                 }
 
 
-                if (!_liqpayPaymentSettings.isTestMode && !isRegisted) { 
+                if (_liqpayPaymentSettings.isTestMode || !isRegisted) { 
                     payed = 1; //Slider key or need registration
                 }
 

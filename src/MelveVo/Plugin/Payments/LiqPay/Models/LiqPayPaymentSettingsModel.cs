@@ -9,7 +9,7 @@ namespace MelveVo.Plugin.Payments.LiqPay.Models
     /// <summary>
     /// Admin form data for the payment settings, shown and posted back by the configuration page.
     /// </summary>
-    public class LiqPayPaymentSettingsModel : BaseNopModel
+    public record LiqPayPaymentSettingsModel : BaseNopModel
     {
         /// <summary>
         /// Store scope chosen in the admin page; the *_OverrideForStore flags below matter only
