@@ -6,7 +6,7 @@ using Nop.Core.Configuration;
 using Nop.Services.Configuration;
 using Xunit;
 
-// the hosts of the test classes share the plugin's log file
+// the hosts of the test classes share the plugin's log file and the engine context, so they run one after another
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace LiqPay.Tests
