@@ -79,7 +79,7 @@ namespace LiqPay.Tests
         }
 
         [Fact]
-        public async Task A_good_callback_marks_the_order_paid_with_a_note_in_test_mode_too()
+        public async Task A_good_callback_marks_the_order_paid_with_a_note_in_test_mode_too_and_with_a_decimal_point()
         {
             await _client.Configure();
             var (orderId, _) = await PlaceOrderAsync(50);
@@ -90,6 +90,11 @@ namespace LiqPay.Tests
             await _client.Configure("", ("isTestMode", "true"));
             (orderId, _) = await PlaceOrderAsync(50);
             await CallbackAsync(orderId, "1");
+            Assert.Equal((PaymentStatus.Paid, 1), await GetOrderAsync(orderId));
+
+            // LiqPay writes amounts with a decimal point
+            (orderId, _) = await PlaceOrderAsync(50);
+            await CallbackAsync(orderId, "1.00");
             Assert.Equal((PaymentStatus.Paid, 1), await GetOrderAsync(orderId));
         }
 

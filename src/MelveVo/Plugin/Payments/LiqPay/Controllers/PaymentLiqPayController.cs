@@ -168,7 +168,7 @@ namespace MelveVo.Plugin.Payments.LiqPay.Controllers
             var joinedString = _liqpayPaymentSettings.Private_Key + strData + _liqpayPaymentSettings.Private_Key;
             LiqPayGatewayModel gm = new LiqPayGatewayModel();
             gm.Data = strData;
-            gm.Signature = Convert.ToBase64String(new SHA1CryptoServiceProvider().ComputeHash(Encoding.UTF8.GetBytes(joinedString)));
+            gm.Signature = Convert.ToBase64String(SHA1.HashData(Encoding.UTF8.GetBytes(joinedString)));
 
             if (isTestMode) await Log(String.Format("LiqPayGateway: orderId={0} \r\n  Request: data={1} strData={2} signature={3}", orderId, data, strData, gm.Signature));
             return View(GetViewName("LiqPayGateway"), gm);
@@ -200,7 +200,7 @@ namespace MelveVo.Plugin.Payments.LiqPay.Controllers
 
                 // SHA
                 var joinedString = _liqpayPaymentSettings.Private_Key + data + _liqpayPaymentSettings.Private_Key;
-                String sig = Convert.ToBase64String(new SHA1CryptoServiceProvider().ComputeHash(Encoding.UTF8.GetBytes(joinedString)));
+                String sig = Convert.ToBase64String(SHA1.HashData(Encoding.UTF8.GetBytes(joinedString)));
                 if (!String.Equals(sig, signature))
                 {
                     sb.AppendLine(string.Format(await _localizationService.GetResourceAsync("Plugins.Payment.LiqPay.IPN.SignatureError"), signature));
@@ -256,7 +256,7 @@ namespace MelveVo.Plugin.Payments.LiqPay.Controllers
                 }
 
                 var payed = order.OrderTotal;
-                if (new string[] { "UAH", "USD", "EUR", "RUB", "RUR" }.Contains(order.CustomerCurrencyCode))
+                if (new string[] { "UAH", "USD", "EUR", "RUB", "RUR", "KZT" }.Contains(order.CustomerCurrencyCode))
                 {
                     //brand custom currency order
                     payed = _currencyService.ConvertCurrency(order.OrderTotal, order.CurrencyRate);
@@ -268,7 +268,7 @@ namespace MelveVo.Plugin.Payments.LiqPay.Controllers
                 }
 
                 decimal payedDecimal;
-                if (!decimal.TryParse(response.Amount, System.Globalization.NumberStyles.Number, new CultureInfo("ru-UA").NumberFormat, out payedDecimal) || Math.Round(payed,2) != payedDecimal)
+                if (!decimal.TryParse(response.Amount, System.Globalization.NumberStyles.Number, CultureInfo.InvariantCulture, out payedDecimal) || Math.Round(payed,2) != payedDecimal)
                 {
                     //error ammount
                     sb.AppendLine(string.Format("Not validated order total (wrong amount value). Order total: {0}, paid: {1}", order.OrderTotal, payedDecimal));
