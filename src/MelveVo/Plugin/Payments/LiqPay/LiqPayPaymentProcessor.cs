@@ -31,9 +31,9 @@ namespace MelveVo.Plugin.Payments.LiqPay
         private readonly IPaymentService _paymentService;
         private readonly IStoreContext _storeContext;
         private readonly IWebHelper _webHelper;
-        private readonly LiqPayPaymentSettings _liqpaycPaymentSettings;
+        private readonly LiqPayPaymentSettings _liqpayPaymentSettings;
         private readonly bool showDebugInfo;
-        private ZENDATRALogger loger;
+        private ZENDATRALogger logger;
 
         #endregion
 
@@ -48,7 +48,7 @@ namespace MelveVo.Plugin.Payments.LiqPay
             IPaymentService paymentService,
             IStoreContext storeContext,
             IWebHelper webHelper,
-            LiqPayPaymentSettings liqpaycPaymentSettings)
+            LiqPayPaymentSettings liqpayPaymentSettings)
         {
             _httpContextAccessor = httpContextAccessor;
             _actionContextAccessor = actionContextAccessor;
@@ -58,9 +58,9 @@ namespace MelveVo.Plugin.Payments.LiqPay
             _paymentService = paymentService;
             _storeContext = storeContext;
             _webHelper = webHelper;
-            _liqpaycPaymentSettings = liqpaycPaymentSettings;
-            showDebugInfo = _liqpaycPaymentSettings.showDebugInfo;
-            loger = new ZENDATRALogger(showDebugInfo);
+            _liqpayPaymentSettings = liqpayPaymentSettings;
+            showDebugInfo = _liqpayPaymentSettings.showDebugInfo;
+            logger = new ZENDATRALogger(showDebugInfo);
         }
 
         #endregion
@@ -73,8 +73,8 @@ namespace MelveVo.Plugin.Payments.LiqPay
         /// <param name="message">Сообшение</param>
         private async Task LogAsync(string message)
         {
-            if (showDebugInfo && loger != null)
-                await loger.LogMessageAsync(message);
+            if (showDebugInfo && logger != null)
+                await logger.LogMessageAsync(message);
         }
 
         /// <summary>
@@ -140,8 +140,8 @@ namespace MelveVo.Plugin.Payments.LiqPay
             if (postProcessPaymentRequest.Order != null)
             {
                 //переход на текущий роут "ZENDATRA_Payments_LiqPay_PaymentInfo"      !==    не URL
-                var paymentInfo2StringUrl = urlHelper.RouteUrl(LiqPayDefaults.Route_ZENDATRA_Payments_LiqPay_PaymentInfo, new { OrderId = postProcessPaymentRequest.Order.Id }, await GetProtocolAsync());
-                _httpContextAccessor.HttpContext.Response.Redirect(paymentInfo2StringUrl);
+                var paymentInfoUrl = urlHelper.RouteUrl(LiqPayDefaults.Route_ZENDATRA_Payments_LiqPay_PaymentInfo, new { OrderId = postProcessPaymentRequest.Order.Id }, await GetProtocolAsync());
+                _httpContextAccessor.HttpContext.Response.Redirect(paymentInfoUrl);
             }
 
         }
@@ -167,7 +167,7 @@ namespace MelveVo.Plugin.Payments.LiqPay
         public async Task<decimal> GetAdditionalHandlingFeeAsync(IList<ShoppingCartItem> cart)
         {
             var result = await _paymentService.CalculateAdditionalFeeAsync(cart,
-                _liqpaycPaymentSettings.AdditionalFee, _liqpaycPaymentSettings.AdditionalFeePercentage);
+                _liqpayPaymentSettings.AdditionalFee, _liqpayPaymentSettings.AdditionalFeePercentage);
             return result;
         }
 
@@ -313,7 +313,7 @@ namespace MelveVo.Plugin.Payments.LiqPay
         /// <summary>
         /// Gets a value indicating whether we should display a payment information page for this plugin
         /// </summary>
-        public bool SkipPaymentInfo => _liqpaycPaymentSettings.SkipPaymentInfo;
+        public bool SkipPaymentInfo => _liqpayPaymentSettings.SkipPaymentInfo;
 
         /// <summary>
         /// Gets a payment method description that will be displayed on checkout pages in the public store
