@@ -120,14 +120,14 @@ namespace MelveVo.Plugin.Payments.LiqPay.Controllers
 
             if (order == null) return Content("");
 
-            string currentLanguageCode = "RUB";
+            string currencyCode = "RUB";
             var amount =  Math.Round( order.OrderTotal, 2).ToString("0.00", CultureInfo.InvariantCulture);
             var strDescription = string.Format(await _localizationService.GetResourceAsync("Plugins.Payment.LiqPay.Description"), order.Id, await _priceFormatter.FormatPriceAsync(order.OrderTotal, true, false));
 
 
             if (new string[] { "UAH", "USD", "EUR", "RUB", "RUR", "KZT" }.Contains(order.CustomerCurrencyCode))
             {
-                currentLanguageCode = order.CustomerCurrencyCode;
+                currencyCode = order.CustomerCurrencyCode;
                 var orderTotal = _currencyService.ConvertCurrency(order.OrderTotal, order.CurrencyRate);
                 strDescription = string.Format(await _localizationService.GetResourceAsync("Plugins.Payment.LiqPay.Description"), order.Id, await _priceFormatter.FormatPriceAsync(orderTotal, true, order.CustomerCurrencyCode, false, (await _workContext.GetWorkingLanguageAsync()).Id));
                 amount = Math.Round( _currencyService.ConvertCurrency(order.OrderTotal, order.CurrencyRate), 2).ToString("0.00", CultureInfo.InvariantCulture);
@@ -151,7 +151,7 @@ namespace MelveVo.Plugin.Payments.LiqPay.Controllers
                 version = "3",
                 public_key = _liqpayPaymentSettings.Public_Key,
                 amount = amount,
-                currency = currentLanguageCode,
+                currency = currencyCode,
                 description = strDescription,
                 order_id = order.Id.ToString(),
                 action = "pay",
@@ -268,7 +268,7 @@ namespace MelveVo.Plugin.Payments.LiqPay.Controllers
                 }
 
                 decimal payedDecimal;
-                if (!decimal.TryParse(response.Amount, System.Globalization.NumberStyles.Number, CultureInfo.InvariantCulture, out payedDecimal) || Math.Round(payed,2) != payedDecimal)
+                if (!decimal.TryParse(response.Amount, NumberStyles.Number, CultureInfo.InvariantCulture, out payedDecimal) || Math.Round(payed,2) != payedDecimal)
                 {
                     //error ammount
                     sb.AppendLine(string.Format("Not validated order total (wrong amount value). Order total: {0}, paid: {1}", order.OrderTotal, payedDecimal));
