@@ -1,1 +1,10 @@
-using Nop.Web.Framework.Models;using System;using System.Collections.Generic;using System.Linq;using System.Text;using System.Threading.Tasks;namespace MelveVo.Plugin.Payments.LiqPay.Models{public record LiqPayGatewayModel:BaseNopModel{public string Data{get;set;}public string Signature{get;set;}}}
+using Nop.Web.Framework.Models;
+
+namespace MelveVo.Plugin.Payments.LiqPay.Models
+{
+    public record LiqPayGatewayModel : BaseNopModel
+    {
+        public string Data { get; set; }
+        public string Signature { get; set; }
+    }
+}
