@@ -38,7 +38,7 @@ namespace MelveVo.Plugin.Payments.LiqPay.Controllers
         private readonly IPriceFormatter _priceFormatter;
         private readonly ILogger _logger;
         private readonly LiqPayPaymentSettings _liqpayPaymentSettings;
-        private Boolean isTestMode = false;
+        private Boolean showDebugInfo = false;
         private Boolean isRegisted = false;
         private string storeUrl = "";
         private ZENDATRALogger _ZENDATRALogger;
@@ -75,8 +75,8 @@ namespace MelveVo.Plugin.Payments.LiqPay.Controllers
             this.isRegisted = thisPlugin.IsRegisted;
             this.storeUrl = thisPlugin.StoreUrl;
 
-            this.isTestMode = _liqpayPaymentSettings.showDebugInfo;
-            this._ZENDATRALogger = new ZENDATRALogger(isTestMode);
+            this.showDebugInfo = _liqpayPaymentSettings.showDebugInfo;
+            this._ZENDATRALogger = new ZENDATRALogger(showDebugInfo);
         }
 
         #endregion
@@ -85,7 +85,7 @@ namespace MelveVo.Plugin.Payments.LiqPay.Controllers
 
         private async Task Log(String message)
         {
-            if (isTestMode && _ZENDATRALogger != null) { await _ZENDATRALogger.LogMessageAsync(message); }
+            if (showDebugInfo && _ZENDATRALogger != null) { await _ZENDATRALogger.LogMessageAsync(message); }
         }
 
         protected string GetViewName(string viewname)
@@ -170,7 +170,7 @@ namespace MelveVo.Plugin.Payments.LiqPay.Controllers
             gm.Data = strData;
             gm.Signature = Convert.ToBase64String(SHA1.HashData(Encoding.UTF8.GetBytes(joinedString)));
 
-            if (isTestMode) await Log(String.Format("LiqPayGateway: orderId={0} \r\n  Request: data={1} strData={2} signature={3}", orderId, data, strData, gm.Signature));
+            if (showDebugInfo) await Log(String.Format("LiqPayGateway: orderId={0} \r\n  Request: data={1} strData={2} signature={3}", orderId, data, strData, gm.Signature));
             return View(GetViewName("LiqPayGateway"), gm);
         }
 
@@ -179,7 +179,7 @@ namespace MelveVo.Plugin.Payments.LiqPay.Controllers
         [HttpPost]
         public async Task<IActionResult> IPNHandler(string data, string signature)
         {
-            if (isTestMode) await Log("IPNHandler. POST: data=" + data + ", signature=" + signature);
+            if (showDebugInfo) await Log("IPNHandler. POST: data=" + data + ", signature=" + signature);
 
             var processor = await _paymentPluginManager.LoadPluginBySystemNameAsync(PluginLog.SystemName) as LiqPayPaymentProcessor;
             if (processor == null || !_paymentPluginManager.IsPluginActive(processor)) throw new NopException("LiqPay module cannot be loaded");
